@@ -213,6 +213,8 @@ CREATE TABLE IF NOT EXISTS shifts (
         {
             SaveCurrency(0, "ALL", "Lek", "L", 1m, true, true);
         }
+
+        EnsureVisibleTables();
     }
 
     /// <summary>

@@ -284,7 +284,7 @@ CREATE TABLE IF NOT EXISTS shifts (
                 File.Delete(zipPath);
             }
 
-            using (var destination = new SqliteConnection($"Data Source={tempCopy}"))
+            using (var destination = new SqliteConnection($"Data Source={tempCopy};Pooling=False"))
             {
                 destination.Open();
                 _connection.BackupDatabase(destination);

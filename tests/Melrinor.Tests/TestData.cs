@@ -31,6 +31,20 @@ internal static class TestData
         return db.Login(name, "1111")!;
     }
 
+    public static Product Product(MyBarDatabase db, string name, decimal price, decimal cost = 0, decimal stock = 0, decimal usedAmount = 1)
+    {
+        if (!db.GetCategories().Any(c => c.Name == "Pije")) db.SaveCategory(0, "Pije", "Banak", true);
+        db.SaveProduct(0, name, db.GetCategories().Single(c => c.Name == "Pije").Id, "Banak", price, cost, "cope", stock, usedAmount, true);
+        return db.GetProducts().Single(p => p.Name == name);
+    }
+
+    public static long Sell(MyBarDatabase db, AppUser user, Product product, int quantity, string payment = "Cash")
+    {
+        var table = db.GetTables().First(t => !t.IsOpen).Id;
+        for (var i = 0; i < quantity; i++) db.AddToOrder(table, user.Id, product);
+        return db.CloseSale(table, user, payment, db.GetCurrencies().Single(c => c.IsDefault));
+    }
+
     public static IEnumerable<Control> AllControls(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => AllControls(c).Prepend(c));
 

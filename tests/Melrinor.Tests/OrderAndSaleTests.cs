@@ -1,4 +1,5 @@
 using Melrinor.App;
+using Microsoft.Data.Sqlite;
 
 namespace Melrinor.Tests;
 
@@ -63,6 +64,7 @@ public class OrderAndSaleTests
         var tables = db.GetTables().Select(t => t.Id).ToList();
         db.AddToOrder(tables[0], ana.Id, beer);
         db.AddToOrder(tables[2], ana.Id, coffee);
+        db.AddToOrder(tables[3], ana.Id, beer);
 
         db.TransferTable(tables[0], tables[1]);
         Assert.Empty(db.GetOrderLines(tables[0]));
@@ -72,6 +74,10 @@ public class OrderAndSaleTests
         Assert.False(db.GetTables()[1].IsOpen);
         Assert.Equal(["Birre", "Kafe"], db.GetOrderLines(tables[2]).Select(l => l.ProductName));
         Assert.Equal(400m, db.GetTables()[2].Total);
+
+        db.TransferTable(tables[3], tables[2]);
+        db.ChangeQuantity(tables[2], beer.Id, 1);
+        Assert.Equal([("Birre", 3), ("Kafe", 1)], db.GetOrderLines(tables[2]).Select(l => (l.ProductName, l.Quantity)));
     }
 
     [Fact]
@@ -110,7 +116,7 @@ public class OrderAndSaleTests
     {
         using var db = TestData.FreshDatabase();
         var admin = TestData.Admin(db);
-        var beer = TestData.Product(db, "Birre", 300);
+        var beer = TestData.Product(db, "Birre", 300, 0, 10);
         TestData.Product(db, "Kafe", 100);
         var saleId = TestData.Sell(db, admin, beer, 2);
 
@@ -121,6 +127,8 @@ public class OrderAndSaleTests
 
         db.CancelSale(saleId, admin);
         Assert.Equal("ANULLUAR", db.GetSales(DateTime.Today).Single().Status);
+        db.CancelSale(saleId, admin);
+        Assert.Equal(10m, db.GetProducts().Single(p => p.Name == "Birre").Stock);
         Assert.Equal(0, db.GetTopProducts().Single(p => p.Product.Name == "Birre").SoldQuantity);
         Assert.Contains(db.GetAudit(DateTime.Today), a => a.Action == "cancel_invoice");
         Assert.Throws<InvalidOperationException>(() => db.GetSaleState(saleId + 1));
@@ -174,6 +182,17 @@ public class OrderAndSaleTests
         Assert.Equal(("Akull", 300m), (db.GetPurchases(DateTime.Today).Single().Description, db.GetPurchases(DateTime.Today).Single().Amount));
         Assert.Equal(("Drita", 1000m), (db.GetExpenses(DateTime.Today).Single().Description, db.GetExpenses(DateTime.Today).Single().Amount));
         Assert.Empty(db.GetExpenses(DateTime.Today.AddDays(-1)));
+
+        // Just after midnight on a machine at UTC+01:00 the expense still belongs to that day.
+        using (var raw = new SqliteConnection($"Data Source={MyBarDatabase.DatabasePath}"))
+        {
+            raw.Open();
+            using var cmd = raw.CreateCommand();
+            cmd.CommandText = "UPDATE expenses SET created_at='2026-12-18T00:30:00.0000000+01:00'";
+            cmd.ExecuteNonQuery();
+        }
+        Assert.Single(db.GetExpenses(new DateTime(2026, 12, 18)));
+        Assert.Equal(1000m, db.Balance(new DateTime(2026, 12, 18)).Expenses);
     }
 
     [Fact]

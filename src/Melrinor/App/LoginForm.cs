@@ -35,7 +35,8 @@ public sealed class LoginForm : Form
         {
             // A 32 by 32 copy of the logo becomes the window icon; without a logo the default icon
             // stays.
-            Icon = Icon.FromHandle(new Bitmap(logo, 32, 32).GetHicon());
+            using var iconBitmap = new Bitmap(logo, 32, 32);
+            Icon = Icon.FromHandle(iconBitmap.GetHicon());
         }
 
         _username.Dock = DockStyle.Fill;
@@ -173,7 +174,7 @@ public sealed class LoginForm : Form
                         {
                             _password.SelectedText = "";
                         }
-                        else
+                        else if (start > 0)
                         {
                             // Removes the character before the caret: with 1234 and the caret at
                             // 4, index 3 is removed, leaving 123 with the caret at 3.

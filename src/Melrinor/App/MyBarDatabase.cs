@@ -427,7 +427,7 @@ SELECT sh.id, sh.username, sh.opened_at, sh.closed_at,
        COALESCE(SUM(CASE WHEN s.status='OK' THEN s.total ELSE 0 END),0) AS grand_total
 FROM shifts sh
 LEFT JOIN sales s ON s.shift_id=sh.id
-WHERE date(sh.opened_at)=date($d)
+WHERE substr(sh.opened_at,1,10)=date($d)
 GROUP BY sh.id, sh.username, sh.opened_at, sh.closed_at
 ORDER BY sh.id DESC
 """, ("$d", date.ToString("yyyy-MM-dd")));
@@ -918,6 +918,13 @@ WHERE o.table_id=$t ORDER BY ol.id
             return;
         }
 
+        // A product already on the target table joins its line there, as AddToOrder keeps one line
+        // a product.
+        Execute("""
+UPDATE order_lines AS t SET quantity=t.quantity+f.quantity,printed_quantity=t.printed_quantity+f.printed_quantity,cancelled_quantity=t.cancelled_quantity+f.cancelled_quantity
+FROM order_lines AS f WHERE t.order_id=$to AND f.order_id=$from AND f.product_id=t.product_id
+""", ("$to", toOrderId), ("$from", fromOrderId));
+        Execute("DELETE FROM order_lines WHERE order_id=$from AND product_id IN (SELECT product_id FROM order_lines WHERE order_id=$to)", ("$to", toOrderId), ("$from", fromOrderId));
         Execute("UPDATE order_lines SET order_id=$to WHERE order_id=$from", ("$to", toOrderId), ("$from", fromOrderId));
         Execute("DELETE FROM orders WHERE id=$from", ("$from", fromOrderId));
     }
@@ -986,7 +993,7 @@ VALUES($no,$table,$waiter,$uid,$shift,$pay,$total,$cost,$cc,$cs,$rate,$conv,'OK'
 
     public List<SaleSummary> GetSales(DateTime date)
     {
-        using var cmd = Command("SELECT id,invoice_no,closed_at,table_name,waiter,payment_method,total,currency_code,converted_total,status FROM sales WHERE date(closed_at)=date($d) ORDER BY id DESC", ("$d", date.ToString("yyyy-MM-dd")));
+        using var cmd = Command("SELECT id,invoice_no,closed_at,table_name,waiter,payment_method,total,currency_code,converted_total,status FROM sales WHERE substr(closed_at,1,10)=date($d) ORDER BY id DESC", ("$d", date.ToString("yyyy-MM-dd")));
         using var r = cmd.ExecuteReader();
         var list = new List<SaleSummary>();
         while (r.Read())
@@ -1029,6 +1036,13 @@ ORDER BY id
 
     public void CancelSale(long saleId, AppUser user, bool confirmedAfter12Hours = false)
     {
+        // The stock that CloseSale took is given back once, while the sale is still valid.
+        if (GetSaleState(saleId).Status == "OK")
+        {
+            Execute("UPDATE products SET stock=stock+used_amount*(SELECT SUM(quantity) FROM sale_lines WHERE sale_id=$id AND product_id=products.id) WHERE id IN (SELECT product_id FROM sale_lines WHERE sale_id=$id)",
+                ("$id", saleId));
+        }
+
         Execute("UPDATE sales SET status='ANULLUAR',cancelled_by=$u,cancelled_at=$dt WHERE id=$id",
             ("$id", saleId), ("$u", user.DisplayName), ("$dt", DateTime.Now.ToString("O")));
         var sale = GetSaleState(saleId);
@@ -1038,10 +1052,10 @@ ORDER BY id
     public (decimal Income, decimal Purchases, decimal Expenses, decimal Balance) Balance(DateTime date)
     {
         var d = date.ToString("yyyy-MM-dd");
-        var income = Scalar<decimal>("SELECT COALESCE(SUM(total),0) FROM sales WHERE status='OK' AND date(closed_at)=date($d)", ("$d", d));
-        var costs = Scalar<decimal>("SELECT COALESCE(SUM(cost_total),0) FROM sales WHERE status='OK' AND date(closed_at)=date($d)", ("$d", d));
-        var purchases = Scalar<decimal>("SELECT COALESCE(SUM(amount),0) FROM purchases WHERE date(created_at)=date($d)", ("$d", d));
-        var expenses = Scalar<decimal>("SELECT COALESCE(SUM(amount),0) FROM expenses WHERE date(created_at)=date($d)", ("$d", d));
+        var income = Scalar<decimal>("SELECT COALESCE(SUM(total),0) FROM sales WHERE status='OK' AND substr(closed_at,1,10)=date($d)", ("$d", d));
+        var costs = Scalar<decimal>("SELECT COALESCE(SUM(cost_total),0) FROM sales WHERE status='OK' AND substr(closed_at,1,10)=date($d)", ("$d", d));
+        var purchases = Scalar<decimal>("SELECT COALESCE(SUM(amount),0) FROM purchases WHERE substr(created_at,1,10)=date($d)", ("$d", d));
+        var expenses = Scalar<decimal>("SELECT COALESCE(SUM(amount),0) FROM expenses WHERE substr(created_at,1,10)=date($d)", ("$d", d));
         // Bilanci i vertete = te ardhura - kostot e produkteve te shitur - shpenzimet
         return (income, purchases, expenses, income - costs - expenses);
     }
@@ -1116,7 +1130,7 @@ VALUES($d,$a,$dt,$p,$q,$cost,$u)
         using var cmd = Command("""
 SELECT id,created_at,description,quantity,unit_cost,amount,user_name
 FROM purchases
-WHERE date(created_at)=date($d)
+WHERE substr(created_at,1,10)=date($d)
 ORDER BY id DESC
 """, ("$d", date.ToString("yyyy-MM-dd")));
         using var r = cmd.ExecuteReader();
@@ -1138,7 +1152,7 @@ ORDER BY id DESC
         using var cmd = Command("""
 SELECT id,created_at,description,amount
 FROM expenses
-WHERE date(created_at)=date($d)
+WHERE substr(created_at,1,10)=date($d)
 ORDER BY id DESC
 """, ("$d", date.ToString("yyyy-MM-dd")));
         using var r = cmd.ExecuteReader();
@@ -1169,7 +1183,7 @@ ORDER BY id DESC
         using var cmd = Command("""
 SELECT created_at,action,user_name,COALESCE(details,'')
 FROM audit_log
-WHERE date(created_at)=date($d)
+WHERE substr(created_at,1,10)=date($d)
 ORDER BY id DESC
 LIMIT 100
 """, ("$d", date.ToString("yyyy-MM-dd")));

@@ -2,23 +2,6 @@
  * Immutable positional records carry sale, shift, purchase and expense rows to lists and reports;
  * they hold no logic, compare by value, and none refers to another.
  */
-using System;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Unicode;
-using System.Windows.Forms;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
-
 namespace Melrinor.App;
 
 /// <summary>

@@ -1036,8 +1036,9 @@ ORDER BY id
 
     public void CancelSale(long saleId, AppUser user, bool confirmedAfter12Hours = false)
     {
+        var sale = GetSaleState(saleId);
         // The stock that CloseSale took is given back once, while the sale is still valid.
-        if (GetSaleState(saleId).Status == "OK")
+        if (sale.Status == "OK")
         {
             Execute("UPDATE products SET stock=stock+used_amount*(SELECT SUM(quantity) FROM sale_lines WHERE sale_id=$id AND product_id=products.id) WHERE id IN (SELECT product_id FROM sale_lines WHERE sale_id=$id)",
                 ("$id", saleId));
@@ -1045,7 +1046,6 @@ ORDER BY id
 
         Execute("UPDATE sales SET status='ANULLUAR',cancelled_by=$u,cancelled_at=$dt WHERE id=$id",
             ("$id", saleId), ("$u", user.DisplayName), ("$dt", DateTime.Now.ToString("O")));
-        var sale = GetSaleState(saleId);
         Audit(confirmedAfter12Hours ? "cancel_invoice_after_12h" : "cancel_invoice", user.DisplayName, $"Fatura {sale.InvoiceNo}, SaleId {saleId}, krijuar {sale.ClosedAt:g}, konfirmim ekstra {confirmedAfter12Hours}");
     }
 
